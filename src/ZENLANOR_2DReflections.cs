@@ -125,11 +125,10 @@ namespace CalvoVio
             {
                 // The surface follows the target horizontally within horizontalLimits; x must not
                 // exceed y or Clamp returns x unchanged for every value.
-                var update = new Vector3(Mathf.Clamp(targetTransform.position.x, horizontalLimits.x, horizontalLimits.y), localSurfaceY, transform.position.z);
+                var update = new Vector3(Mathf.Clamp(targetTransform.position.x, horizontalLimits.x, horizontalLimits.y), transform.position.y, transform.position.z);
                 if(synchSurface)
                 {
-                    // With synchSurface off the surface keeps the last stored height, which starts
-                    // at 0 until synched once.
+                    // With synchSurface off the surface keeps its own height.
                     localSurfaceY = Mathf.Clamp(targetTransform.position.y, verticalLimits.x, verticalLimits.y);
                     update.y = localSurfaceY;
                 }
@@ -582,9 +581,9 @@ namespace CalvoVio
             {
                 reflectionRenderer.Render();
             }
-            // The material is updated from the reflection camera, so the surface rectangle is
+            // The material is updated from the viewing camera, so the surface rectangle is
             // measured in its view.
-            UpdateMaterial(reflectionRenderer);
+            UpdateMaterial(cam);
         }
 
         //Update Shader
@@ -631,8 +630,8 @@ namespace CalvoVio
                 materialPropertyBlock.SetFloat("_ParallaxSurface", 0);
             }
 
-            // Written as 0 when masking is on and 1 when off.
-            materialPropertyBlock.SetFloat("_MaskReflection", maskedReflections ? 0 : 1);
+            // Written as 1 when masking is on and 0 when off.
+            materialPropertyBlock.SetFloat("_MaskReflection", maskedReflections ? 1 : 0);
             materialPropertyBlock.SetFloat("_RenderBackground", removeBackground ? 0 : 1);
             materialPropertyBlock.SetFloat("_FadeReflection", fadeDistance);
             materialPropertyBlock.SetFloat("_DistortionAmount", reflectionDistortion);
