@@ -184,6 +184,7 @@ namespace CalvoVio
             if(outputReflection && !parallaxReflection && internalReflection && !SRPMode)
             {
                 RenderTexture.ReleaseTemporary(internalReflection);
+                internalReflection = null;
             }
             // Temporary textures are taken again each frame in the classic pipeline, so a change
             // in screen size or finalResolution takes effect at once; with finalResolution 0.5 and
@@ -299,6 +300,7 @@ namespace CalvoVio
 
                     reflectionRenderer.orthographic = cam.orthographic;
                     reflectionRenderer.orthographicSize = cam.orthographicSize;
+                    reflectionRenderer.fieldOfView = cam.fieldOfView;
                     reflectionRenderer.aspect = cam.aspect;
                     reflectionRenderer.cullingMask = (int)reflectOverLayers;
                     reflectionRenderer.clearFlags = CameraClearFlags.SolidColor;
@@ -371,12 +373,12 @@ namespace CalvoVio
                                 {
                                     reflectionRenderer.gameObject.AddComponent<PostProcessLayer>();
                                     // The post processing resources are kept in a non public
-                                    // field, so they are read by reflection from the viewing
+                                    // field, so they are read by reflection from the parallax
                                     // camera's layer and given to the new layer; without Init the
                                     // added layer has no shaders to work with.
                                     BindingFlags flags = BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static;
                                     FieldInfo field = typeof(PostProcessLayer).GetField("m_Resources", flags);
-                                    reflectionRenderer.GetComponent<PostProcessLayer>().Init((PostProcessResources)field.GetValue(cam.GetComponent<PostProcessLayer>()));
+                                    reflectionRenderer.GetComponent<PostProcessLayer>().Init((PostProcessResources)field.GetValue(parallaxCam.GetComponent<PostProcessLayer>()));
                                 }
                                 PostProcessLayer postFXLayer = reflectionRenderer.GetComponent<PostProcessLayer>();
                                 PostProcessLayer cameraLayer = parallaxCam.GetComponent<PostProcessLayer>();
@@ -422,8 +424,8 @@ namespace CalvoVio
                             GL.sRGBWrite = QualitySettings.activeColorSpace != ColorSpace.Gamma; // FIX FOR UNITY 2019/2020
                             if (i < parallaxCameras.Length - 1 || accurateParallax)
                             {
-                                Graphics.Blit(newRender, newRender, parallaxCombineShader);
-                                Graphics.Blit(newRender, internalParallax);
+                                Graphics.Blit(newRender, internalParallax, parallaxCombineShader);
+                                Graphics.Blit(internalParallax, newRender);
                             }
                         }
                     }
@@ -433,7 +435,7 @@ namespace CalvoVio
 
                     if (accurateParallax)
                     {
-                        Graphics.Blit(newRender, internalReflection);
+                        Graphics.Blit(internalParallax, internalReflection);
                         UpdateMaterial(cam, true);
 
                         return;
@@ -543,6 +545,7 @@ namespace CalvoVio
             //Camera propeties
             reflectionRenderer.orthographic = cam.orthographic;
             reflectionRenderer.orthographicSize = cam.orthographicSize;
+            reflectionRenderer.fieldOfView = cam.fieldOfView;
             reflectionRenderer.aspect = cam.aspect;
             reflectionRenderer.cullingMask = (int)reflectLayers & ~(1 << 4);
             reflectionRenderer.clearFlags = cam.clearFlags;
@@ -716,19 +719,28 @@ namespace CalvoVio
                 DestroyImmediate(reflectionMaskRenderer.gameObject);
             }
 
+            // Temporary textures are released and forgotten, so the first frame after enabling
+            // again takes new ones.
+            if (internalReflection)
+            {
+                RenderTexture.ReleaseTemporary(internalReflection);
+                internalReflection = null;
+            }
+
+            if (internalReflectionMask)
+            {
+                RenderTexture.ReleaseTemporary(internalReflectionMask);
+                internalReflectionMask = null;
+            }
+
+            if (internalParallax)
+            {
+                RenderTexture.ReleaseTemporary(internalParallax);
+                internalParallax = null;
+            }
+
             if(SRPMode)
             {
-                // Temporary textures are released here only in the scriptable pipeline, along with
-                // removing the render handler.
-                if (internalReflection)
-                {
-                    RenderTexture.ReleaseTemporary(internalReflection);
-                }
-
-                if (internalReflectionMask)
-                {
-                    RenderTexture.ReleaseTemporary(internalReflectionMask);
-                }
                 RenderPipelineManager.beginCameraRendering -= RenderNewSRP;
             }
         }

@@ -11,14 +11,14 @@ using Xunit;
 
 namespace CalvoVio.Tests
 {
-    // Records where each camera that renders this object stands and what it draws into.
+    // Records where each camera that renders this object stands, what it draws into and its field of view.
     public class Probe : MonoBehaviour
     {
-        public readonly List<(Vector3 position, Texture target)> renders = new List<(Vector3, Texture)>();
+        public readonly List<(Vector3 position, Texture target, float fieldOfView)> renders = new List<(Vector3, Texture, float)>();
 
         void OnWillRenderObject()
         {
-            renders.Add((Camera.current.transform.position, Camera.current.targetTexture));
+            renders.Add((Camera.current.transform.position, Camera.current.targetTexture, Camera.current.fieldOfView));
         }
     }
 
@@ -88,6 +88,12 @@ namespace CalvoVio.Tests
             Assert.True(Near(new Vector3(0, 0, 30), helper.transform.eulerAngles), helper.transform.eulerAngles.ToString());
             Assert.Equal(new Vector4(1, 2, 3, 4), Block().GetVector("_ProjectionDistortion"));
 
+            // A perspective viewer lends the helper its field of view.
+            viewer.orthographic = false;
+            viewer.fieldOfView = 40;
+            viewer.Render();
+            Assert.Equal(40, helper.fieldOfView);
+
             reflections.OnDisable();
             Assert.False(helper);
         }
@@ -144,6 +150,8 @@ namespace CalvoVio.Tests
             Probe probe = AddProbe(8);
             reflections.maskedReflections = true;
             reflections.reflectOverLayers = 1 << 8;
+            viewer.orthographic = false;
+            viewer.fieldOfView = 40;
             reflections.OnEnable();
             viewer.Render();
 
@@ -152,6 +160,7 @@ namespace CalvoVio.Tests
             Assert.NotNull(mask);
             Assert.Equal(new[] { mask, block.GetTexture("_2DReflectionTex"), null }, probe.renders.Select(render => render.target));
             Assert.Equal(1, block.GetFloat("_MaskReflection"));
+            Assert.All(probe.renders, render => Assert.Equal(40, render.fieldOfView));
 
             reflections.maskedReflections = false;
             viewer.Render();
@@ -167,7 +176,6 @@ namespace CalvoVio.Tests
             back.orthographic = true;
             back.orthographicSize = 4;
             back.cullingMask = 1 << 8;
-            viewer.gameObject.AddComponent<PostProcessLayer>();
             var combine = new Material(Shader.Find("Combine"));
             reflections.parallaxReflection = true;
             reflections.parallaxCombineShader = combine;
@@ -209,6 +217,8 @@ namespace CalvoVio.Tests
         {
             var leftover = new GameObject("CameraZENLANOR2D 0", typeof(Camera));
             viewer.depth = -1;
+            // A size of its own, so the temporary pool holds only this test's textures.
+            reflections.finalResolution = 0.25f;
             reflections.SRPMode = true;
             reflections.maskedReflections = true;
             reflections.OnEnable();
@@ -231,6 +241,12 @@ namespace CalvoVio.Tests
             Assert.False(mask);
             viewer.Render();
             Assert.Null(Helper());
+
+            // Enabled again, it takes a texture of its own, not the one it released and that
+            // another caller gets next.
+            reflections.OnEnable();
+            viewer.Render();
+            Assert.NotSame(RenderTexture.GetTemporary(480, 270, 24), Block().GetTexture("_2DReflectionTex"));
         }
 
         [Fact]
