@@ -125,14 +125,14 @@ namespace CalvoVio
             {
                 // The surface follows the target horizontally within horizontalLimits; x must not
                 // exceed y or Clamp returns x unchanged for every value.
-                var update = new Vector3(Mathf.Clamp(targetTransform.position.x, horizontalLimits.x, horizontalLimits.y), transform.position.y, transform.position.z);
+                var newPosition = new Vector3(Mathf.Clamp(targetTransform.position.x, horizontalLimits.x, horizontalLimits.y), transform.position.y, transform.position.z);
                 if(synchSurface)
                 {
                     // With synchSurface off the surface keeps its own height.
                     localSurfaceY = Mathf.Clamp(targetTransform.position.y, verticalLimits.x, verticalLimits.y);
-                    update.y = localSurfaceY;
+                    newPosition.y = localSurfaceY;
                 }
-                transform.position = update;
+                transform.position = newPosition;
             }
         }
         public void RenderReflection(Camera withCamera = null)
@@ -170,7 +170,7 @@ namespace CalvoVio
                 return;
             }
 
-            // Pasive Mode
+            // Passive Mode
             if (outputReflection && passiveMode && !parallaxReflection)
             {
                 UpdateMaterial(cam);
@@ -542,7 +542,7 @@ namespace CalvoVio
                 }
             }
 
-            //Camera propeties
+            //Camera properties
             reflectionRenderer.orthographic = cam.orthographic;
             reflectionRenderer.orthographicSize = cam.orthographicSize;
             reflectionRenderer.fieldOfView = cam.fieldOfView;
@@ -645,9 +645,9 @@ namespace CalvoVio
             materialPropertyBlock.SetColor("_ReflectionTint", reflectionColor);
 
 
-            Vector3 recSize;
-            Vector3 recPos;
-            Quaternion localRotation = transform.rotation;
+            Vector3 bottomLeft;
+            Vector3 topRight;
+            Quaternion surfaceRotation = transform.rotation;
 
             // Bounds are read with the surface unrotated, so the rectangle sent to the shader is
             // axis aligned in viewport space. The rotation is put back after both branches, so the
@@ -658,36 +658,36 @@ namespace CalvoVio
 
                 Bounds bounds = GetComponent<Renderer>().bounds;
 
-                recSize = cam.WorldToViewportPoint(bounds.min);
-                recPos = cam.WorldToViewportPoint(bounds.max);
+                bottomLeft = cam.WorldToViewportPoint(bounds.min);
+                topRight = cam.WorldToViewportPoint(bounds.max);
             }
             else
             {
                 // The viewer's position is taken in the surface's local space before the surface
                 // is unrotated, so the temporary camera position below stays relative to the
                 // surface as if neither were rotated.
-                Vector3 camInvert = transform.InverseTransformPoint(cam.transform.position);
-                var oldPost = cam.transform.position;
+                Vector3 camLocalPosition = transform.InverseTransformPoint(cam.transform.position);
+                var oldPos = cam.transform.position;
                 var oldRot = cam.transform.rotation;
                 transform.rotation = Quaternion.identity;
-                cam.transform.position = transform.TransformPoint(camInvert);
+                cam.transform.position = transform.TransformPoint(camLocalPosition);
                 cam.transform.rotation = Quaternion.identity;
 
                 Bounds bounds = GetComponent<Renderer>().bounds;
 
-                recSize = cam.WorldToViewportPoint(bounds.min);
-                recPos = cam.WorldToViewportPoint(bounds.max);
+                bottomLeft = cam.WorldToViewportPoint(bounds.min);
+                topRight = cam.WorldToViewportPoint(bounds.max);
 
                 // The camera's real transform is restored right away, because this camera may
                 // still be drawing the rest of the frame.
-                cam.transform.position = oldPost;
+                cam.transform.position = oldPos;
                 cam.transform.rotation = oldRot;
             }
-            transform.rotation = localRotation;
+            transform.rotation = surfaceRotation;
 
             // Viewport corners of the surface, bottom left then top right, each from 0 to 1 across
             // the screen, so the shader can map screen space onto the surface.
-            materialPropertyBlock.SetVector("_SurfaceXY", new Vector4(recSize.x, recSize.y, recPos.x, recPos.y));
+            materialPropertyBlock.SetVector("_SurfaceXY", new Vector4(bottomLeft.x, bottomLeft.y, topRight.x, topRight.y));
             materialPropertyBlock.SetVector("_ProjectionDistortion", skewedProjection ? projectionPoints : Vector4.zero);
             rend.SetPropertyBlock(materialPropertyBlock);
         }
