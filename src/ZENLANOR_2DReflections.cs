@@ -209,7 +209,7 @@ namespace CalvoVio
                 reflectionRenderer = GameObject.Find("CameraZENLANOR2D " + GetInstanceID()) ? GameObject.Find("CameraZENLANOR2D " + GetInstanceID()).GetComponent<Camera>() : null;
                 if (!reflectionRenderer)
                 {
-                    reflectionRenderer = new GameObject("CameraZENLANOR2D " + GetInstanceID(), new[] { typeof(Camera) }).GetComponent<Camera>();
+                    reflectionRenderer = new GameObject("CameraZENLANOR2D " + GetInstanceID(), typeof(Camera)).GetComponent<Camera>();
                 }
             }
             else
@@ -228,7 +228,7 @@ namespace CalvoVio
                 reflectionMaskRenderer = GameObject.Find("CameraZENLANOR2DMask " + GetInstanceID()) ? GameObject.Find("CameraZENLANOR2DMask " + GetInstanceID()).GetComponent<Camera>() : null;
                 if (!reflectionMaskRenderer)
                 {
-                    reflectionMaskRenderer = new GameObject("CameraZENLANOR2DMask " + GetInstanceID(), new[] { typeof(Camera) }).GetComponent<Camera>();
+                    reflectionMaskRenderer = new GameObject("CameraZENLANOR2DMask " + GetInstanceID(), typeof(Camera)).GetComponent<Camera>();
                 }
                 // The mask camera is given a depth 100 below the viewing camera, so the pipeline
                 // draws the mask before the main view.
@@ -302,7 +302,7 @@ namespace CalvoVio
                     reflectionRenderer.orthographicSize = cam.orthographicSize;
                     reflectionRenderer.fieldOfView = cam.fieldOfView;
                     reflectionRenderer.aspect = cam.aspect;
-                    reflectionRenderer.cullingMask = (int)reflectOverLayers;
+                    reflectionRenderer.cullingMask = reflectOverLayers;
                     reflectionRenderer.clearFlags = CameraClearFlags.SolidColor;
 
                     if (reflectionRenderer.clearFlags == CameraClearFlags.Depth || reflectionRenderer.clearFlags == CameraClearFlags.Nothing)
@@ -354,7 +354,7 @@ namespace CalvoVio
                             // The same half height, measured for this parallax camera's
                             // projection, so each layer is aligned to the surface with its own
                             // view size.
-                            surfaceAlignCameraDiff = reflectionRenderer.ViewportToWorldPoint(new Vector3(0, 1 / 2f, 10f)).y - reflectionRenderer.ViewportToWorldPoint(new Vector3(0, 0f, 10f)).y;
+                            surfaceAlignCameraDiff = reflectionRenderer.ViewportToWorldPoint(new Vector3(0, 0.5f, 10f)).y - reflectionRenderer.ViewportToWorldPoint(new Vector3(0, 0f, 10f)).y;
 
                             if (parallaxCam.orthographic)
                             {
@@ -472,7 +472,7 @@ namespace CalvoVio
                     reflectionMaskRenderer.orthographic = cam.orthographic;
                     reflectionMaskRenderer.orthographicSize = cam.orthographicSize;
                     reflectionMaskRenderer.aspect = cam.aspect;
-                    reflectionMaskRenderer.cullingMask = (int)reflectOverLayers;
+                    reflectionMaskRenderer.cullingMask = reflectOverLayers;
                     reflectionMaskRenderer.clearFlags = CameraClearFlags.SolidColor;
                     reflectionMaskRenderer.fieldOfView = cam.fieldOfView;
                     reflectionMaskRenderer.depth = cam.depth - 100;
@@ -547,7 +547,7 @@ namespace CalvoVio
             reflectionRenderer.orthographicSize = cam.orthographicSize;
             reflectionRenderer.fieldOfView = cam.fieldOfView;
             reflectionRenderer.aspect = cam.aspect;
-            reflectionRenderer.cullingMask = (int)reflectLayers & ~(1 << 4);
+            reflectionRenderer.cullingMask = reflectLayers & ~(1 << 4);
             reflectionRenderer.clearFlags = cam.clearFlags;
 
             // A camera that clears only depth or nothing would keep old frames in the texture, so
@@ -563,7 +563,7 @@ namespace CalvoVio
             // the bottom edge to the middle of the viewport. For an orthographic size of 5 this is
             // 5, which is the distance to move the camera up so its bottom edge sits on the
             // surface.
-            surfaceAlignCameraDiff = reflectionRenderer.ViewportToWorldPoint(new Vector3(0, 1 / 2f, 10f)).y - reflectionRenderer.ViewportToWorldPoint(new Vector3(0, 0f, 10f)).y;
+            surfaceAlignCameraDiff = reflectionRenderer.ViewportToWorldPoint(new Vector3(0, 0.5f, 10f)).y - reflectionRenderer.ViewportToWorldPoint(new Vector3(0, 0f, 10f)).y;
 
             Vector3 reflectionDiff = transform.InverseTransformPoint(cam.transform.position);
 
