@@ -149,7 +149,6 @@ namespace CalvoVio
                 }
             }
             else
-
             {
                 cam = withCamera;
                 if(cam.cameraType != CameraType.Game)
@@ -193,9 +192,8 @@ namespace CalvoVio
             {
                 internalReflection = RenderTexture.GetTemporary((int)(Screen.width * finalResolution), (int)(Screen.height * finalResolution), 24);
             }
-            else
-                if(!SRPMode)
-                {
+            else if(!SRPMode)
+            {
                 RenderTexture.ReleaseTemporary(internalReflection);
                 internalReflection = RenderTexture.GetTemporary((int)(Screen.width * finalResolution), (int)(Screen.height * finalResolution), 24);
             }
